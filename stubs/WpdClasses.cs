@@ -79,6 +79,13 @@ public class ManagerClass : IManager {
         return l;
     }
 
+    // L'appareil de cet id, comme WPD l'ouvre ; introuvable : échec COM.
+    internal static string[] Appareil(string id) {
+        string[] a = Appareils().Find(x => x[0] == id);
+        if (a == null) { throw new COMException("Element not found.", unchecked((int)0x80070490)); }
+        return a;
+    }
+
     public void GetDevices(IntPtr[] ids, ref uint count) {
         var l = Appareils();
         if (ids == null) { count = (uint)l.Count; return; }
@@ -87,9 +94,7 @@ public class ManagerClass : IManager {
     }
 
     public void GetDeviceFriendlyName(string id, char[] name, ref uint len) {
-        string[] a = Appareils().Find(x => x[0] == id);
-        if (a == null) { throw new COMException("Element not found.", unchecked((int)0x80070490)); }
-        string n = a[1] + "\0";
+        string n = Appareil(id)[1] + "\0";
         len = (uint)Math.Min(n.Length, name.Length);
         n.CopyTo(0, name, 0, (int)len);
     }
@@ -115,10 +120,7 @@ public class DeviceClass : IDevice {
     static PKey M(uint p) { return new PKey(MTP, p); }
     static PKey C(uint p) { return new PKey(COMMON, p); }
 
-    public void Open(string id, IValues info) {
-        boitier = ManagerClass.Appareils().Find(x => x[0] == id);
-        if (boitier == null) { throw new COMException("Element not found.", unchecked((int)0x80070490)); }
-    }
+    public void Open(string id, IValues info) { boitier = ManagerClass.Appareil(id); }
 
     public void Close() { boitier = null; }
 
