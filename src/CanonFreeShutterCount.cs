@@ -148,8 +148,8 @@ public static class Canon {
             IValues g = Command(15); g.SetStringValue(ref ks, token);
             PKey kn = M(1008); g.SetUnsignedIntegerValue(ref kn, (uint)len);
             PKey kbuf = M(1012); g.SetBufferValue(ref kbuf, new byte[len], (uint)len);
-            IValues y0 = Send(d, g);
-            IntPtr bp; uint cnt; y0.GetBufferValue(ref kbuf, out bp, out cnt);
+            IValues reply = Send(d, g);
+            IntPtr bp; uint cnt; reply.GetBufferValue(ref kbuf, out bp, out cnt);
             // Only cnt bytes are copied, since the returned buffer can be shorter than the
             // requested length.
             data = new byte[cnt]; Marshal.Copy(bp, data, 0, (int)cnt); Marshal.FreeCoTaskMem(bp);
@@ -367,7 +367,7 @@ public static class Pdf {
         var latin = Encoding.GetEncoding(28591);
         // Chaque objet est préparé en mémoire pour calculer les positions du fichier.
         var objets = new List<byte[]>();
-        Func<string, byte[], byte[]> avec = (dico, data) => {
+        Func<string, byte[], byte[]> flux = (dico, data) => {
             var ms = new MemoryStream();
             // /Length counts only the data bytes between "stream\n" and "\nendstream", not the
             // surrounding newlines.
@@ -387,14 +387,14 @@ public static class Pdf {
         objets.Add(latin.GetBytes("<< /Type /Pages /Kids [" + kids + "] /Count " + lectures.Count + " >>"));
         objets.Add(latin.GetBytes("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"));
         objets.Add(latin.GetBytes("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"));
-        objets.Add(avec("/Type /XObject /Subtype /Image /Width " + cote + " /Height " + cote
+        objets.Add(flux("/Type /XObject /Subtype /Image /Width " + cote + " /Height " + cote
             + " /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode", logo));
         objets.Add(latin.GetBytes("<< >>"));
         for (int i = 0; i < lectures.Count; i++) {
-            int contenu = 7 + i * 3;
+            int page = 7 + i * 3;
             objets.Add(latin.GetBytes("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842]"
-                + " /Resources << /Font << /F1 3 0 R /F2 4 0 R >> /XObject << /Logo 5 0 R >> >> /Contents " + (contenu + 1) + " 0 R >>"));
-            objets.Add(avec("", latin.GetBytes(Page(lectures[i]))));
+                + " /Resources << /Font << /F1 3 0 R /F2 4 0 R >> /XObject << /Logo 5 0 R >> >> /Contents " + (page + 1) + " 0 R >>"));
+            objets.Add(flux("", latin.GetBytes(Page(lectures[i]))));
             objets.Add(latin.GetBytes("<< >>"));
         }
         using (var fichier = File.Create(chemin)) {
@@ -460,7 +460,7 @@ class Fenetre : Form {
             Text = "www.atelier-exemple.example", ForeColor = Bleu, Cursor = Cursors.Hand,
             Font = new Font("Segoe UI", 11, FontStyle.Underline), TextAlign = ContentAlignment.MiddleLeft
         };
-        lien.Click += (b, c) => { try { Process.Start("https://www.atelier-exemple.example"); } catch { } };
+        lien.Click += (s, e) => { try { Process.Start("https://www.atelier-exemple.example"); } catch { } };
         lien.SetBounds(300, 592, 200, 30);
         Controls.Add(creditTexte); Controls.Add(lien);
         FormBorderStyle = FormBorderStyle.FixedSingle;
@@ -482,14 +482,14 @@ class Fenetre : Form {
         lire.Text = "Lire le compteur";
         lire.Font = new Font("Segoe UI", 13, FontStyle.Bold);
         lire.BackColor = Bleu; lire.ForeColor = Color.White; lire.FlatStyle = FlatStyle.Flat;
-        lire.Click += (b, c) => Lancer();
+        lire.Click += (s, e) => Lancer();
         Add(lire, 60, 235, 400, 52);
         copier.Text = "Copier le résultat"; copier.Enabled = false;
         // Enabled only when details is not empty, since Clipboard.SetText rejects empty text.
-        copier.Click += (b, c) => { Clipboard.SetText(details.Text); etat.Text = "Résultat copié."; };
+        copier.Click += (s, e) => { Clipboard.SetText(details.Text); etat.Text = "Résultat copié."; };
         Add(copier, 60, 298, 195, 40);
         pdf.Text = "Créer le PDF"; pdf.Enabled = false;
-        pdf.Click += (b, c) => Enregistrer();
+        pdf.Click += (s, e) => Enregistrer();
         Add(pdf, 265, 298, 195, 40);
         details.Multiline = true; details.ReadOnly = true; details.ScrollBars = ScrollBars.Vertical;
         details.Font = new Font("Consolas", 10);
