@@ -60,7 +60,7 @@ public static class Canon {
         Console.WriteLine("  .. " + m);
         // Log write failures, including a null JournalPath, are ignored so logging never
         // interrupts a reading.
-        try { System.IO.File.AppendAllText(JournalPath, m + "\r\n"); } catch { }
+        try { File.AppendAllText(JournalPath, m + "\r\n"); } catch { }
     }
 
     // Liste des boîtiers Canon vus par Windows.
@@ -83,7 +83,7 @@ public static class Canon {
             string name = "Appareil Canon";
             try {
                 uint len = 260;
-                char[] buf = new char[260];
+                char[] buf = new char[len];
                 m.GetDeviceFriendlyName(id, buf, ref len);
                 // TrimEnd drops the zero padding left in the 260-char buffer. If the name cannot
                 // be read, the default name is kept.
